@@ -1,0 +1,4 @@
+namespace CertGUARD.Localization;
+
+/// <summary>Langues disponibles.</summary>
+public enum Lang { Fr, En }
