@@ -78,6 +78,7 @@ public class CertTests
     [Theory]
     [InlineData(SslProtocols.None, "Tls13", FlagLevel.Good, "TLS 1.3")]
     [InlineData(SslProtocols.Tls12, "Tls12", FlagLevel.Info, "TLS 1.2")]
+    [InlineData(SslProtocols.Tls, "Tls", FlagLevel.Bad, "obsolete")]
     public async Task InspectEndpoint_ReportsServerCertificateAndProtocol(
         SslProtocols enabled, string protocol, FlagLevel level, string flag)
     {

@@ -298,9 +298,9 @@ public static class CertInspector
     private static void AnalyzeProtocol(CertReport r)
     {
         var p = r.Protocol.ToLowerInvariant();
-        // Tls10 and Tls11 are matched as substrings of the enum name. Any name containing "ssl"
-        // (Ssl2, Ssl3) also counts as obsolete.
-        if (p.Contains("tls11") || p.Contains("tls10") || p.Contains("ssl"))
+        // Tls10 and Tls11 are matched as substrings of the enum name; TLS 1.0 is named plain Tls,
+        // so it is matched whole. Any name containing "ssl" (Ssl2, Ssl3) also counts as obsolete.
+        if (p.Contains("tls11") || p.Contains("tls10") || p == "tls" || p.Contains("ssl"))
             r.Flags.Add(new Flag { Level = FlagLevel.Bad, Text = "Protocole obsolete negocie (" + r.Protocol + "). Desactivez < TLS 1.2." });
         else if (p.Contains("tls12"))
             r.Flags.Add(new Flag { Level = FlagLevel.Info, Text = "TLS 1.2 negocie (acceptable ; TLS 1.3 preferable)." });
