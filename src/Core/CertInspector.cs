@@ -39,8 +39,8 @@ public static class CertInspector
                     raw, password ?? "", X509KeyStorageFlags.EphemeralKeySet, null);
                 // The entry with a private key is preferred because it is normally the end-entity
                 // certificate; otherwise the first entry of the bundle is inspected.
-                cert = loaded.Cast<X509Certificate2>().FirstOrDefault(c => c.HasPrivateKey)
-                       ?? loaded.Cast<X509Certificate2>().FirstOrDefault();
+                cert = loaded.FirstOrDefault(c => c.HasPrivateKey)
+                       ?? loaded.FirstOrDefault();
                 if (cert == null) { r.Error = "Aucun certificat dans le fichier PKCS#12."; return r; }
             }
             else
@@ -51,7 +51,7 @@ public static class CertInspector
                 // what actually separates PEM from DER.
                 try { text = Encoding.UTF8.GetString(raw); } catch { text = ""; }
                 if (text.Contains("BEGIN CERTIFICATE"))
-                    cert = X509Certificate2.CreateFromPem(text.AsSpan());
+                    cert = X509Certificate2.CreateFromPem(text);
                 else
                     cert = X509CertificateLoader.LoadCertificate(raw);
             }

@@ -50,7 +50,7 @@ public static class CertStore
         store.Open(OpenFlags.OpenExistingOnly | OpenFlags.ReadOnly);
         // The list is sorted by expiry date, soonest first, so certificates close to expiring
         // appear at the top.
-        foreach (var c in store.Certificates.Cast<X509Certificate2>().OrderBy(c => c.NotAfter))
+        foreach (var c in store.Certificates.OrderBy(c => c.NotAfter))
         {
             // Subject and Issuer are shortened to their CN for the list, while the full DN stays
             // available through Certificate.
